@@ -11,6 +11,13 @@ using System.Globalization;
 
 namespace OreEnrichment
 {
+    /// <summary>
+    /// The order matters because T reads each row at index (int)Current - 1, so Chinese reads
+    /// column 0 and Turkish column 1. Add any new language at the end and give every row a matching
+    /// column, or T throws IndexOutOfRangeException for that language. English never indexes a row.
+    /// </summary>
+    public enum Language { English, Chinese, Turkish }
+
     // 译文集中在这里，变体文本就不必加进所有调用处。
     public static class Lang
     {

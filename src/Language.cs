@@ -4,13 +4,6 @@ using System.Globalization;
 namespace OreEnrichment
 {
     /// <summary>
-    /// The order matters because T reads each row at index (int)Current - 1, so Chinese reads
-    /// column 0 and Turkish column 1. Add any new language at the end and give every row a matching
-    /// column, or T throws IndexOutOfRangeException for that language. English never indexes a row.
-    /// </summary>
-    public enum Language { English, Chinese, Turkish }
-
-    /// <summary>
     /// Keys are the exact English text, compared ordinally and case-sensitively, including leading
     /// spaces and punctuation such as " (Catalysed)" or " and ". A caller whose string differs by
     /// one character gets the English text back with no error, so edit a key and its callers

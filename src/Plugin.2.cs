@@ -271,59 +271,6 @@ namespace OreEnrichment
             catch (Exception e) { Log.LogWarning("Item tooltips do not list the new recipes: " + e.Message); }
         }
 
-        // Scales each enriched recipe to the ore's normal recipe; a recipe whose ore has
-        // no normal recipe is hidden, and the visible ones are renumbered per product.
-        private static void Adapt()
-        {
-            var ours = new HashSet<int>();
-            foreach (var a in alts) ours.Add(a.Id);
-            var changed = 0; var hidden = 0;
-            for (var i = 0; i < alts.Count; i++)
-            {
-                var a = alts[i];
-                if (a.Tech == 0) continue;
-                // An input inside the range starting at 9451 counts as a dust and maps back to the
-                // ore at the same index in Tables.Ores, so the normal recipe is searched by ore
-                // id; any other input is used as it stands.
-                var ore = a.In[0] >= 9451 && a.In[0] < 9451 + Tables.Ores.Length ? Tables.Ores[a.In[0] - 9451] : a.In[0];
-                RecipeProto found = null;
-                foreach (var r in LDB.recipes.dataArray)
-                    if (r != null && !ours.Contains(r.ID) && r.Items.Length == 1 && r.Items[0] == ore && r.Results.Length == 1 && r.Results[0] == a.Out[0]) { found = r; break; }
-                var r0 = recipes[i];
-                // A recipe with no normal counterpart gets grid index 0 and row 0. Every later
-                // step skips row 0, so it is never placed, numbered or unlocked.
-                if (found == null) { r0.GridIndex = 0; a.Row = 0; hidden++; continue; }
-                // Time scales with the output factor, so products per second stay equal to the
-                // normal recipe. For example, with factors 2 and 3 and a normal recipe of 1 ore to
-                // 1 ingot in 60, the result is 2 dust to 3 ingots in 180.
-                var inN = Tables.TierIn[a.Tech - 1] * found.ItemCounts[0];
-                var outN = Tables.TierOut[a.Tech - 1] * found.ResultCounts[0];
-                var time = found.TimeSpend * Tables.TierOut[a.Tech - 1];
-                if (inN != a.InN[0] || outN != a.OutN[0] || time != a.Time) changed++;
-                normals.Add(found.ID);
-                // What the same count of ore would yield in the normal recipe. Recipe descriptions
-                // compare against it.
-                a.Normal = Tables.TierIn[a.Tech - 1] * found.ResultCounts[0];
-                // The alt and the registered proto are written together so the descriptions and
-                // layout built later read the same numbers.
-                a.Time = r0.TimeSpend = time;
-                r0.ItemCounts[0] = a.InN[0] = inN;
-                r0.ResultCounts[0] = a.OutN[0] = outN;
-            }
-            var slot = new Dictionary<int, int>();
-            for (var i = 0; i < alts.Count; i++)
-            {
-                var a = alts[i];
-                if (a.Tech == 0 || a.Row == 0) continue;
-                // Columns start at 1 and are handed out in first-seen order, one per product, so
-                // every tier of one product shares a column and differs only by row.
-                if (!slot.TryGetValue(a.Out[0], out var c)) slot[a.Out[0]] = c = slot.Count + 1;
-                a.Col = c;
-                recipes[i].GridIndex = ProtoRegistry.GetGridIndex(tabIndex, c, a.Row);
-            }
-            if (changed + hidden > 0) Log.LogInfo(changed + " recipes follow a changed normal recipe, " + hidden + " hidden: their product has no normal recipe here");
-        }
-
         private static void BuildTechs()
         {
             var techs = LDB.techs;

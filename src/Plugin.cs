@@ -20,7 +20,6 @@ using CommonAPI;
 using CommonAPI.Systems;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace OreEnrichment
 {
@@ -487,6 +486,67 @@ namespace OreEnrichment
             outInN = cnts.ToArray();
         }
 
+        // Scales each enriched recipe to the ore's normal recipe; a recipe whose ore has
+        // no normal recipe is hidden, and the visible ones are renumbered per product.
+        private static void Adapt()
+        {
+            var ours = new HashSet<int>();
+            foreach (var a in alts) ours.Add(a.Id);
+            var changed = 0; var hidden = 0;
+            for (var i = 0; i < alts.Count; i++)
+            {
+                var a = alts[i];
+                if (a.Tech == 0) continue;
+                // A dust input maps back to its ore through Tables.OreOf, so the normal recipe is
+                // searched by ore id; any other input is used as it stands.
+                var dustOf = Tables.OreOf(a.In[0]);
+                var ore = dustOf >= 0 ? Tables.Ores[dustOf] : a.In[0];
+                RecipeProto found = PickNormal(LDB.recipes.dataArray, ours, a.Out[0], ore, true);
+                var r0 = recipes[i];
+                // A recipe with no normal counterpart gets grid index 0 and row 0. Every later
+                // step skips row 0, so it is never placed, numbered or unlocked.
+                if (found == null) { r0.GridIndex = 0; a.Row = 0; hidden++; continue; }
+                // Time scales with the output factor, so products per second stay equal to the
+                // normal recipe. For example, with factors 2 and 3 and a normal recipe of 1 ore to
+                // 1 ingot in 60, the result is 2 dust to 3 ingots in 180.
+                var main = Array.IndexOf(found.Items, ore);
+                var inN = Tables.TierIn[a.Tech - 1] * found.ItemCounts[main];
+                var outN = Tables.TierOut[a.Tech - 1] * found.ResultCounts[0];
+                var time = found.TimeSpend * Tables.TierOut[a.Tech - 1];
+                if (inN != a.InN[0] || outN != a.OutN[0] || time != a.Time) changed++;
+                normals.Add(found.ID);
+                // What the same count of ore would yield in the normal recipe. Recipe descriptions
+                // compare against it.
+                a.Normal = Tables.TierIn[a.Tech - 1] * found.ResultCounts[0];
+                // The alt and the registered proto are written together so the descriptions and
+                // layout built later read the same numbers.
+                a.Time = r0.TimeSpend = time;
+                r0.ItemCounts[0] = a.InN[0] = inN;
+                r0.ResultCounts[0] = a.OutN[0] = outN;
+                // The normal recipe's other inputs join, scaled by the batches the main count stands for.
+                if (found.Items.Length > 1)
+                {
+                    MergeInputs(a.In, a.InN, found.Items, found.ItemCounts, main, Tables.TierIn[a.Tech - 1], out var mergedIn, out var mergedInN);
+                    r0.Items = a.In = mergedIn;
+                    r0.ItemCounts = a.InN = mergedInN;
+                }
+            }
+            // Enriched rows 3 to 5 count columns from 1, the rare rows 6 to 8 from Tables.RareCol.
+            var slot = new Dictionary<int, int>();
+            var next = new[] { 1, Tables.RareCol };
+            for (var i = 0; i < alts.Count; i++)
+            {
+                var a = alts[i];
+                if (a.Tech == 0 || a.Row == 0) continue;
+                // Columns are handed out in first-seen order, one per product, so every tier of
+                // one product shares a column and differs only by row.
+                if (!slot.TryGetValue(a.Out[0], out var c)) slot[a.Out[0]] = c = next[a.Row >= 6 ? 1 : 0]++;
+                a.Col = c;
+                recipes[i].GridIndex = ProtoRegistry.GetGridIndex(tabIndex, c, a.Row);
+            }
+            if (changed + hidden > 0) Log.LogInfo(changed + " recipes follow a changed normal recipe, " + hidden + " hidden: their product has no normal recipe here");
+        }
+
         // Research: each level requires the previous one and the tech that unlocks its gate item.
         static void BuildTechs()
         {
@@ -639,7 +699,7 @@ namespace OreEnrichment
             return true;
         }
 
-        internal static void Insert(TechProto[] techs)
+        internal static void Insert(params TechProto[] techs)
         {
             // Every tech is appended before any Preload runs, and every Preload finishes before
             // the first Preload2.
