@@ -204,9 +204,13 @@ namespace BepInEx.Bootstrap
                     .Select(d => d.DependencyGUID).ToList();
                 if (missing.Count > 0) { log.LogError("Could not load " + meta.Name + ": missing " + string.Join(", ", missing)); continue; }
                 log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
-                var plugin = (BaseUnityPlugin)new GameObject(meta.Name).AddComponent(type);
-                PluginInfos[meta.GUID] = plugin.Info;
-                loaded.Add(plugin);
+                try
+                {
+                    var plugin = (BaseUnityPlugin)new GameObject(meta.Name).AddComponent(type);
+                    PluginInfos[meta.GUID] = plugin.Info;
+                    loaded.Add(plugin);
+                }
+                catch (TargetInvocationException e) { log.LogError("Error loading [" + meta.Name + "]: " + e.InnerException); }
             }
             return loaded;
         }

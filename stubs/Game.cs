@@ -82,12 +82,14 @@ public class RecipeProto : Proto
     /// <summary>The tech that unlocks this recipe; set by that tech's Preload2 unless already set.</summary>
     [JsonIgnore] public TechProto preTech;
 
+    // A recipe with no picture of its own shows its first product's.
     public void Preload(int index)
     {
         this.index = index;
         name = Name;
         description = Description;
         LoadIcon();
+        if (string.IsNullOrEmpty(IconPath) && Results?.Length > 0) _iconSprite = LDB.items.Select(Results[0])?.iconSprite;
     }
 
     // Every item looks up again the recipes that make it.
@@ -260,12 +262,14 @@ public class ComputeBuffer
 
 /// <summary>
 /// The icon atlas: one slot for each item and recipe that has a sprite, up to the atlas's capacity,
-/// written into the index arrays (a recipe's signal at its id + 20000), then uploaded.
+/// written into the index arrays (a recipe's signal at its id + 20000), then uploaded. The stand-in's
+/// atlas is smaller than the game's, so that the shipped data overflows it the way a long list of
+/// mods overflows the game's.
 /// </summary>
 public class IconSet
 {
     public const int MaxId = 12000, SignalOffset = 20000;
-    public int capacity = 1024;
+    public int capacity = 400;
     public bool loaded;
     public uint[] itemIconIndex, recipeIconIndex, signalIconIndex;
     public ComputeBuffer itemIconIndexBuffer = new ComputeBuffer(), recipeIconIndexBuffer = new ComputeBuffer(), signalIconIndexBuffer = new ComputeBuffer();

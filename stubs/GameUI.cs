@@ -87,6 +87,8 @@ public class UIRecipePicker : MonoBehaviour
     }
 
     public int CurrentType => currentType;
+    /// <summary>A click on the button of the given tab.</summary>
+    public void ClickTab(int tab) => OnTypeButtonClick(tab);
 
     public void Popup(ERecipeType filter)
     {
@@ -138,6 +140,8 @@ public class UIReplicatorWindow : MonoBehaviour
     }
 
     public int CurrentType => currentType;
+    /// <summary>A click on the button of the given tab.</summary>
+    public void ClickTab(int tab) => OnTypeButtonClick(tab);
 
     public void Open()
     {

@@ -110,13 +110,26 @@ public class GameHost
     public static Image[] Badges(Component window) =>
         window.GetComponentsInChildren<Image>(false).Where(i => i.name == "catalysis-badge").ToArray();
 
+    // Grid cells of the badges drawn in a window, as row/column.
     static string BadgeLine(Component window)
     {
         var badges = Badges(window);
-        return badges.Length + " badges" + (badges.Length == 0 ? "" : ": " + string.Join(" ", badges.Select(b => b.sprite?.name + "@" + b.rectTransform.anchoredPosition)));
+        return badges.Length + " badges" + (badges.Length == 0 ? "" : ": " + string.Join(" ", badges.Select(b =>
+            $"r{(int)(-b.rectTransform.anchoredPosition.y - 3) / 46 + 1}c{(int)(b.rectTransform.anchoredPosition.x - 3) / 46 + 1}")));
     }
 
-    /// <summary>Opens each window once (the picker once for each recipe type) and describes it.</summary>
+    // Clicks each shown tab button of a window in turn and says what that tab shows, then goes back to the first tab shown.
+    static IEnumerable<string> Tabs(Component window, int current, Action<int> click, Func<int[]> cells)
+    {
+        foreach (var b in window.GetComponentsInChildren<UITabButton>(false))
+        {
+            click(b.tabIndex);
+            yield return $"  tab {b.tabIndex}: {cells().Count(c => c != 0)} recipes, {BadgeLine(window)}";
+        }
+        click(current);
+    }
+
+    /// <summary>Opens each window once (the picker once for each recipe type), describes it, then visits its shown tabs.</summary>
     public IEnumerable<string> ShowWindows()
     {
         yield return "atlas: " + (Atlas.slots.Count - 1) + " slots; recipes without a slot: "
@@ -124,12 +137,12 @@ public class GameHost
         foreach (ERecipeType type in Enum.GetValues(typeof(ERecipeType)))
         {
             Picker.Popup(type);
-            yield return $"recipe picker ({type}) on tab {Picker.CurrentType}, {Picker.cellRecipes.Count(c => c != 0)} recipes: {Buttons(Picker)}";
-            yield return "  " + BadgeLine(Picker);
+            yield return $"recipe picker ({type}) on tab {Picker.CurrentType}: {Buttons(Picker)}";
+            foreach (var line in Tabs(Picker, Picker.CurrentType, Picker.ClickTab, () => Picker.cellRecipes)) yield return line;
         }
         Replicator.Open();
-        yield return $"replicator on tab {Replicator.CurrentType}, {Replicator.cellRecipes.Count(c => c != 0)} recipes: {Buttons(Replicator)}";
-        yield return "  " + BadgeLine(Replicator);
+        yield return $"replicator on tab {Replicator.CurrentType}: {Buttons(Replicator)}";
+        foreach (var line in Tabs(Replicator, Replicator.CurrentType, Replicator.ClickTab, () => Replicator.cellRecipes)) yield return line;
         LootFilter.Open(false);
         yield return $"loot filter, {LootFilter.shownItems.Count} items: {Buttons(LootFilter)}; type button 3 at {LootFilter.typeButton3.transform.localPosition}";
     }

@@ -45,7 +45,9 @@ static class Program
         host.OpenWindows();
         foreach (var line in host.ShowWindows()) Console.WriteLine(line);
         host.Quit();
-        Console.WriteLine("patched methods left: " + HarmonyLib.Harmony.GetAllPatchedMethods().Count());
+        var guids = host.Plugins.Select(p => p.Info.Metadata.GUID).ToList();
+        var owners = HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners).ToList();
+        Console.WriteLine($"patches left after quit: {owners.Count(guids.Contains)} of the plug-in, {owners.Count(o => !guids.Contains(o))} others");
         return errors == 0 ? 0 : 1;
     }
 }
