@@ -248,8 +248,11 @@ public class VFPreload
         InvokeOnLoadWorkEnded();
     }
 
+    /// <summary>Raised when the load has ended.</summary>
+    public static event Action OnLoadWorkEnded;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InvokeOnLoadWorkEnded() { }
+    public static void InvokeOnLoadWorkEnded() => OnLoadWorkEnded?.Invoke();
 }
 
 /// <summary>A GPU buffer: SetData keeps a copy of what was uploaded.</summary>

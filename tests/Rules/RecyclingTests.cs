@@ -19,6 +19,7 @@ namespace OreEnrichment.Tests.Rules
                 Rec(new[] { 10, 2 }, new[] { 1, 1 }, new[] { 11, 12 }, new[] { 1, 1 }, 2),
                 Rec(new[] { 1 }, new[] { 1 }, new[] { 10 }, new[] { 1 }, 4),          // cheaper, not replaced by the next
                 Rec(new[] { 1 }, new[] { 3 }, new[] { 10 }, new[] { 1 }, 1),
+                Rec(new[] { 2 }, new[] { 1 }, new[] { 10 }, new[] { 1 }, 6),          // as cheap: not a change
                 Rec(new[] { 1 }, new[] { 1 }, new[] { 5201 }, new[] { 1 }, 3),        // fixed at 20
                 Rec(new int[0], new int[0], new[] { 99 }, new[] { 1 }),
                 Rec(new[] { 50 }, new[] { 1 }, new[] { 51 }, new[] { 1 }),            // a loop with no raw input
@@ -89,7 +90,7 @@ namespace OreEnrichment.Tests.Rules
             Assert.Equal(new[] { 1, 2, 3 }, p.Take(3).Select(l => l.Number));
             // Worth 20 against 10 and 30: 3 drops, a share of 30 each.
             Assert.Equal((3, 2, 20), (p[0].InN, p[0].Hardest, p[0].Type)); Assert.Equal(new[] { 3, 1 }, p[0].OutN);
-            // An exact ratio is not pushed up; cost -5 counts as 1.
+            // A ratio of exactly 1 gives 1 drop; cost -5 counts as 1.
             Assert.Equal((1, 3), (p[1].InN, p[1].Hardest)); Assert.Equal(new[] { 1, 10 }, p[1].OutN);
             // 6 outputs at 5 (NaN counts as 1): ceil(1.5) = 2 drops, share 40/6.
             Assert.Equal((2, 6), (p[2].InN, p[2].Hardest)); Assert.Equal(new[] { 7, 1, 1, 1, 1, 1 }, p[2].OutN);
