@@ -163,7 +163,7 @@ namespace OreEnrichment.Tests.Game
         [Fact]
         public void GenesisBook_GivesEveryOreItsDustAndUsesItsBuildingTypes()
         {
-            var data = JsonNode.Parse(File.ReadAllText(GameHost.DefaultData));
+            var data = JsonNode.Parse(File.ReadAllText(GameHost.DefaultData), documentOptions: new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip });
             var items = data["items"].AsArray();
             items.Add(JsonNode.Parse("{\"ID\":6202,\"Name\":\"Aluminium Ore\",\"GridIndex\":1801,\"Type\":\"Resource\",\"IconPath\":\"a\"}"));
             items.Add(JsonNode.Parse("{\"ID\":6203,\"Name\":\"Aluminium Ingot\",\"GridIndex\":1802,\"Type\":\"Material\",\"IconPath\":\"b\"}"));
