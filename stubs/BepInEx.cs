@@ -39,7 +39,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -58,7 +57,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType() + " has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = meta, Instance = this };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
         }
@@ -92,8 +91,6 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        internal string Section, Key, Description;
-        internal T Default;
     }
 
     /// <summary>
@@ -127,7 +124,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Default = defaultValue, Value = defaultValue };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (written.TryGetValue((section, key), out var text) && TryParse(text, out T value)) entry.Value = value;
             bound.Add((section, key, description, entry.Value, defaultValue, typeof(T)));
             Save();

@@ -259,8 +259,7 @@ public class VFPreload
 public class ComputeBuffer
 {
     public Array data;
-    public int uploads;
-    public void SetData(Array values) { data = (Array)values.Clone(); uploads++; }
+    public void SetData(Array values) { data = (Array)values.Clone(); }
 }
 
 /// <summary>

@@ -51,7 +51,7 @@ static class UIGrid
         return (RectTransform)go.transform;
     }
 
-    // Cell (row - 1) * 14 + column - 1 of the grid for each recipe on the tab; false where the grid index lies off the grid.
+    // Cell (row - 1) * 14 + column - 1 of the grid for each recipe on the tab; recipes off the grid are left out.
     public static void Fill(RecipeProto[] cells, int tab, Func<RecipeProto, bool> shows)
     {
         Array.Clear(cells, 0, cells.Length);

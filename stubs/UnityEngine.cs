@@ -23,7 +23,6 @@ namespace UnityEngine
         static bool Dead(Object o) => (object)o == null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
@@ -49,8 +48,6 @@ namespace UnityEngine
             transform = (Transform)AddComponent(types.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
             foreach (var t in types) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
-
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public Component AddComponent(Type type)
         {
@@ -108,8 +105,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { public bool enabled = true; }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
@@ -125,8 +121,6 @@ namespace UnityEngine
             get => parent == null ? localPosition : parent.position + localPosition;
             set => localPosition = parent == null ? value : value - parent.position;
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -294,14 +288,13 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public static RenderTexture active;
-        bool released;
 
         RenderTexture(int width, int height) { this.width = width; this.height = height; data = new Color32[width * height]; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             => new RenderTexture(width, height);
-        public static void ReleaseTemporary(RenderTexture temp) { temp.released = true; }
-        internal bool Released => released;
+        // A released texture gives its pixels back and can no longer be drawn into or read.
+        public static void ReleaseTemporary(RenderTexture temp) { temp.data = null; temp.width = temp.height = 0; }
     }
 
     public static class Graphics

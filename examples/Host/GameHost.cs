@@ -74,8 +74,6 @@ public class GameHost
 
     // What a player sees.
 
-    public static string Items(IEnumerable<int> ids) => string.Join(" + ", ids);
-
     static string Pairs(int[] ids, int[] counts) =>
         ids == null ? "" : string.Join(" + ", ids.Select((id, k) => (counts != null && k < counts.Length ? counts[k] : 0) + "x" + id + " " + (LDB.items.Select(id)?.name ?? "?")));
 
