@@ -220,8 +220,7 @@ namespace OreEnrichment
         // to the game.
         internal static void Generate(HashSet<int> skip, int[] tabs, float x0, float dx, float y)
         {
-            // Research depth of each recipe's earliest unlocking tech, by the chain of
-            // prerequisites.
+            // Research depth of each tech, by the chain of prerequisites.
             var techDepth = new Dictionary<int, int>();
             int Depth(TechProto t)
             {
@@ -234,6 +233,8 @@ namespace OreEnrichment
                     .Where(a => a != null).SelectMany(a => a)
                     .Select(i => Depth(LDB.techs.Select(i)) + 1).DefaultIfEmpty(0).Max();
             }
+            // Depth of each recipe's earliest unlocking tech, kept apart from the techs' depths.
+            var recipeDepth = new Dictionary<int, int>();
             var deepest = 0;
             foreach (var tech in LDB.techs.dataArray)
             {
@@ -245,7 +246,7 @@ namespace OreEnrichment
                 // A recipe unlocked by several techs takes the shallowest one; a recipe with none
                 // reads as depth 0 later and falls into stage 0.
                 foreach (var id in tech.UnlockRecipes)
-                    techDepth[id] = techDepth.TryGetValue(id, out var u) ? Math.Min(u, d) : d;
+                    recipeDepth[id] = recipeDepth.TryGetValue(id, out var u) ? Math.Min(u, d) : d;
             }
 
             // What each item is used to make.
@@ -288,7 +289,7 @@ namespace OreEnrichment
 
             foreach (var r in candidates)
             {
-                var s = Stage(techDepth.TryGetValue(r.ID, out var t) ? t : 0, deepest);
+                var s = Stage(recipeDepth.TryGetValue(r.ID, out var t) ? t : 0, deepest);
                 var cat = 0;
                 // The stage's catalyst, or an earlier one, that the recipe neither uses nor makes.
                 for (var s2 = s; s2 >= 0 && cat == 0; s2--)
