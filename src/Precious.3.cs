@@ -168,16 +168,14 @@ namespace OreEnrichment
                 Gate(Nitric, HCl, Ammonia, Oxygen)
             };
             var techs = new List<TechProto>();
-            int last = afterCrushing;
             for (int i = 0; i < TechNames.Length; i++)
             {
                 if (unlocks[i].Count == 0) continue;
-                // Tech 0 follows the crushing tech, tech 3 the enrichment tech, and techs 1 and 2
-                // the latest one made before them: 1982 follows 1981, or 1980 when 1981 has no recipes.
-                int prev = i == 3 ? afterEnrichment : last;
+                // Tech 3 follows the enrichment tech; the others the latest one made before them,
+                // else the crushing tech: 1982 follows 1981, or 1980 when 1981 has no recipes.
+                int prev = i == 3 ? afterEnrichment : techs.Count > 0 ? techs[techs.Count - 1].ID : afterCrushing;
                 TechProto tech = Plugin.NewTech(TechBase + i, Lang.T(TechNames[i]), Lang.T(TechDescs[i]), "BUGOreEnrichment/" + (i == 3 ? "tab" : "tab-precious"), prev, rung[i], i + 2, unlocks[i].ToArray(), new Vector2(x0 + i * dx, y));
                 techs.Add(tech);
-                if (i != 3) last = tech.ID;
             }
             // Each recipe is preloaded at its offset from the value Append returns, so made must
             // keep its order between the two calls.
