@@ -62,7 +62,7 @@ namespace OreEnrichment
         /// <summary>
         /// Tab ids stay 0 while their module is disabled; FilterTab and TabLayout.Own skip zeros.
         /// </summary>
-        static int tabIndex;
+        static int enrichTab;
         static int preciousTab;
         static int preciousTab2;
         static int recycleTab;
@@ -138,7 +138,7 @@ namespace OreEnrichment
             patcher.PatchAll(typeof(TabLayout));
             // A lambda rather than a fixed array, so it reads the tab ids assigned later in this
             // method and whenever the picker lays out.
-            TabLayout.Own = () => new[] { tabIndex, preciousTab, preciousTab2, recycleTab }
+            TabLayout.Own = () => new[] { enrichTab, preciousTab, preciousTab2, recycleTab }
                 .Concat(catalysisTabs).Where(t => t > 0);   // zero when a module is disabled
             // Config values are read once here, which is why each setting only applies after a
             // restart.
@@ -159,8 +159,7 @@ namespace OreEnrichment
             // them to this mod.
             using (ProtoRegistry.StartModLoad(Guid))
             {
-                // t0 also holds the main tab for the dust and recipe grid indices below.
-                int t0 = tabIndex = TabSystem.RegisterTab(Guid + ":tab", new TabData(Lang.T("Enrichment"), IconRoot + "tab"));
+                enrichTab = TabSystem.RegisterTab(Guid + ":tab", new TabData(Lang.T("Enrichment"), IconRoot + "tab"));
                 // With the module off its tabs are not registered at all; Register() skips generating to them.
                 catalysisTabs = enableCatalysis ? new[] {
                     TabSystem.RegisterTab(Guid + ":cat1", new TabData(Lang.T("Catalysis"), IconRoot + "tab-cat")),
@@ -180,7 +179,7 @@ namespace OreEnrichment
                             ? "Crushed {0}: 1 per ore from crushing, 3 per 2 ore from washing. Smelted with an additive it gives 1.5 or 2 times what the ore gives in its normal recipe (Ore Enrichment I and II)."
                             : "Crushed {0} ore: 1 per ore from crushing, 3 per 2 ore from washing. Smelted with an additive it gives 1.5, 2 or 3 times what the ore gives in its normal recipe (Ore Enrichment I to III).",
                             Lang.T(Tables.OreNames[i])),
-                        IconRoot + Tables.Icons[i], ProtoRegistry.GetGridIndex(t0, col, 1), 100, EItemType.Material);
+                        IconRoot + Tables.Icons[i], ProtoRegistry.GetGridIndex(enrichTab, col, 1), 100, EItemType.Material);
                     // The display name is overwritten again in BuildTechs once the game's data has
                     // loaded.
                     item.name = Lang.F("{0} Dust", Lang.T(Tables.OreNames[i]));
@@ -209,7 +208,7 @@ namespace OreEnrichment
                     // and columns are not computed here.
                     var r = ProtoRegistry.RegisterRecipe(a.Id, (ERecipeType)a.Type,
                         a.Time, a.In, a.InN, a.Out, a.OutN, "", 0,
-                        ProtoRegistry.GetGridIndex(t0, a.Col, a.Row), a.Name, "");
+                        ProtoRegistry.GetGridIndex(enrichTab, a.Col, a.Row), a.Name, "");
                     r.Handcraft = a.Handcraft;
                     r.Explicit = true;           // keep our shape; only the building type may change
                     // Appended in the order of alts; SetIcons and BuildTechs rely on recipes[i]
@@ -334,7 +333,7 @@ namespace OreEnrichment
             return false;
         }
 
-        [HarmonyPostfix, HarmonyPatch(typeof(UIRecipePicker), "_OnOpen"), HarmonyAfter("dsp.common-api.CommonAPI")]
+        [HarmonyPostfix, HarmonyPatch(typeof(UIRecipePicker), "_OnOpen"), HarmonyAfter(CommonAPIPlugin.GUID)]
         static void FilterTab(UIRecipePicker __instance)
         {
             try
@@ -346,7 +345,7 @@ namespace OreEnrichment
                 int requested = (int)pickerCurrentTypeField.GetValue(__instance);
                 var buildable = new Dictionary<int, bool>();
                 // Our tabs only count when their modules are loaded; missing tabs never show.
-                if (tabIndex > 0) buildable[tabIndex] = false;
+                if (enrichTab > 0) buildable[enrichTab] = false;
                 if (preciousTab > 0) buildable[preciousTab] = false;
                 if (preciousTab2 > 0) buildable[preciousTab2] = false;
                 if (recycleTab > 0) buildable[recycleTab] = false;
@@ -370,11 +369,11 @@ namespace OreEnrichment
                 foreach (var kv in buildable) if (!kv.Value) hidden.Add(kv.Key);
                 foreach (var button in buttons)
                 {
-                    int tabTheirs = (int)tabButtonIndexField.GetValue(button);
+                    int buttonTab = (int)tabButtonIndexField.GetValue(button);
                     // Our tabs are shown or hidden by the probe; other mods' tabs keep their
                     // state, and the inactive ones join the hidden set so the layout skips them.
-                    if (buildable.TryGetValue(tabTheirs, out bool show)) button.gameObject.SetActive(show);
-                    else if (!button.gameObject.activeSelf) hidden.Add(tabTheirs);  // tabs other mods add
+                    if (buildable.TryGetValue(buttonTab, out bool show)) button.gameObject.SetActive(show);
+                    else if (!button.gameObject.activeSelf) hidden.Add(buttonTab);  // tabs other mods add
                 }
                 foreach (var button in buttons)   // everything visible slides together
                 {
@@ -407,7 +406,7 @@ namespace OreEnrichment
             {
                 // The gold and silver techs go two row gaps from the top row that BuildTechs
                 // found, and are handed the first two research ids.
-                try { Precious.Generate(preciousTab, preciousTab2, tabIndex, rowX, rowDx, rowY - 2 * RowGap, TechBase, TechBase + 1); }
+                try { Precious.Generate(preciousTab, preciousTab2, enrichTab, rowX, rowDx, rowY - 2 * RowGap, TechBase, TechBase + 1); }
                 catch (Exception e) { Log.LogError("Gold and silver recipes not added: " + e); }
             }
             if (enableRecycling)
@@ -542,7 +541,7 @@ namespace OreEnrichment
                 // one product shares a column and differs only by row.
                 if (!slot.TryGetValue(a.Out[0], out var c)) slot[a.Out[0]] = c = next[a.Row >= 6 ? 1 : 0]++;
                 a.Col = c;
-                recipes[i].GridIndex = ProtoRegistry.GetGridIndex(tabIndex, c, a.Row);
+                recipes[i].GridIndex = ProtoRegistry.GetGridIndex(enrichTab, c, a.Row);
             }
             if (changed + hidden > 0) Log.LogInfo(changed + " recipes follow a changed normal recipe, " + hidden + " hidden: their product has no normal recipe here");
         }
@@ -550,13 +549,12 @@ namespace OreEnrichment
         // Research: each level requires the previous one and the tech that unlocks its gate item.
         static void BuildTechs()
         {
-            var dataArray = LDB.techs;
             // Fail before patching when another mod holds any of our recipe ids.
             foreach (var r in recipes)
                 if (LDB.recipes.Select(r.ID) != r)
                     throw new InvalidOperationException("recipe " + r.ID + " was not added (id taken?)");
             // rowX, rowDx and rowY are set only here and read by the generators in Register.
-            Layout(dataArray.dataArray, out float x0, out float dx, out float y0);
+            Layout(LDB.techs.dataArray, out float x0, out float dx, out float y0);
             rowX = x0;
             rowDx = dx;
             rowY = y0;
@@ -636,7 +634,7 @@ namespace OreEnrichment
             // Only a gate with well-formed, non-empty costs, a positive hash and at least one
             // non-matrix cost item lends its costs; clones keep the gate's arrays unshared.
             if (g?.Items != null && g.Items.Length != 0 && g.ItemPoints != null && g.ItemPoints.Length == g.Items.Length
-                && g.HashNeeded > 0 && !SameItems(g.Items, costs))
+                && g.HashNeeded > 0 && !OnlyMatrices(g.Items))
             { costs = (int[])g.Items.Clone(); costPoints = (int[])g.ItemPoints.Clone(); total = g.HashNeeded; lab = g.IsLabTech; }
 
             var proto = new TechProto();
@@ -689,12 +687,12 @@ namespace OreEnrichment
             return old.Length;
         }
 
-        // True when every item theirs costs is a matrix.
-        static bool SameItems(int[] theirs, int[] ours)
+        // True when every cost item is a matrix.
+        static bool OnlyMatrices(int[] items)
         {
-            // ours is not consulted: the result is false as soon as one of the gate's cost items
-            // is not a matrix, and true for an empty list.
-            foreach (int id in theirs)
+            // False as soon as one of the gate's cost items is not a matrix, and true for an
+            // empty list.
+            foreach (int id in items)
                 if (Array.IndexOf(TechProto.matrixIds, id) < 0) return false;  // a different item kind
             return true;
         }
@@ -759,21 +757,21 @@ namespace OreEnrichment
         {
             float minY = float.MaxValue;
             var rowXs = new Dictionary<float, float>();   // first tech on each row (its slot 1)
-            var ysRows = new SortedSet<float>();
-            var xsRows = new SortedSet<float>();
+            var ys = new SortedSet<float>();
+            var xs = new SortedSet<float>();
             foreach (var t in techs)
                 if (t?.page == 0 && t.Published)
                 {
                     Vector2 p = t.Position;
                     minY = Math.Min(minY, p.y);
-                    ysRows.Add(p.y);
-                    xsRows.Add(p.x);
+                    ys.Add(p.y);
+                    xs.Add(p.x);
                     // Keeps the smallest x on each row as that row's start.
                     rowXs[p.y] = rowXs.TryGetValue(p.y, out float best) ? Math.Min(best, p.x) : p.x;
                 }
-            dx = CommonGap(xsRows, 4f);
+            dx = CommonGap(xs, 4f);
             // Sets the shared RowGap as a side effect, so it changes for every later user.
-            float gap = RowGap = CommonGap(ysRows, 4f);
+            float gap = RowGap = CommonGap(ys, 4f);
             x0 = Mode(rowXs.Values, 0f);
             // With no techs counted, minY stays at MaxValue and y0 is 0 minus the gap.
             y0 = (minY == float.MaxValue ? 0 : minY) - gap;
