@@ -32,25 +32,25 @@ namespace OreEnrichment
             var makes = new Dictionary<int, HashSet<int>>();
 
             // A recipe's back-links, so that finding the recipes an item is made in finds it.
-            void cf(int[] from, int[] to)
+            void Link(int[] from, int[] to)
             {
                 foreach (int f in from)
                 {
                     // makes maps each input item to every item made from it.
-                    if (!makes.TryGetValue(f, out HashSet<int> producs)) makes[f] = producs = new HashSet<int>();
-                    foreach (int p in to) producs.Add(p);
+                    if (!makes.TryGetValue(f, out HashSet<int> products)) makes[f] = products = new HashSet<int>();
+                    foreach (int p in to) products.Add(p);
                 }
             }
 
             // Seeded from all loaded recipes before anything is added.
             foreach (RecipeProto recipe in LDB.recipes.dataArray)
-                if (recipe?.Items != null && recipe.Results != null) cf(recipe.Items, recipe.Results);
+                if (recipe?.Items != null && recipe.Results != null) Link(recipe.Items, recipe.Results);
 
             int missing = 0, taken = 0, loops = 0, noRoom = 0;
 
             // Column of each recipe within its group, in the order they come.
             var cols = new Dictionary<string, Dictionary<int, int>>();
-            int cg(string group, int key)
+            int Column(string group, int key)
             {
                 if (!cols.TryGetValue(group, out Dictionary<int, int> c)) cols[group] = c = new Dictionary<int, int>();
                 // The first key in a group gets column 1 and the next column 2; a key seen before
@@ -60,7 +60,7 @@ namespace OreEnrichment
 
             // Makes a variant out of its normal recipe and places it in the
             // cell the grid gives; false, and counted, where that fails.
-            bool ch(Variant v, RecipeProto normal, Func<int> grid)
+            bool MakeVariant(Variant v, RecipeProto normal, Func<int> grid)
             {
                 if (normal == null || !Make(v, normal.Items, normal.ItemCounts, normal.Results, normal.ResultCounts, out int[] items, out int[] counts, out int[] results, out int[] resultCounts)) { missing++; return false; }
                 if (LDB.recipes.Exist(v.Id)) { taken++; return false; }
@@ -92,7 +92,7 @@ namespace OreEnrichment
                     + "\n" + Lang.F("Each extra unit gives {0} more {1}.", ((double)(resultCounts[0] - normal.ResultCounts[0] * v.BatchesIn) / extraUnits).ToString("0.##", CultureInfo.InvariantCulture), name);
                 // Adding the new recipe's links lets later recipes in this pass see it in the loop
                 // check.
-                cf(items, results);
+                Link(items, results);
                 copied[r.ID] = normal;
                 Mark(r, v.Product, v.Badge);
                 made.Add(r);
@@ -107,17 +107,17 @@ namespace OreEnrichment
                 if (!ok) { missing++; continue; }
                 if (LDB.recipes.Exist(a.Id)) { taken++; continue; }
                 bool enrichmentTab = OnEnrichmentTab(a);
-                int col = cg(enrichmentTab ? "wash" : "chain", a.Id);
+                int col = Column(enrichmentTab ? "wash" : "chain", a.Id);
                 // Washing ids start at ChainBase + 6 = 9607, so 9609 names ore 2.
-                string nm = enrichmentTab ? Lang.F("{0} Ore Seawater Washing", Lang.T(Tables.OreNames[a.Id - ChainBase - 6])) : Lang.T(a.Name);
+                string name = enrichmentTab ? Lang.F("{0} Ore Seawater Washing", Lang.T(Tables.OreNames[a.Id - ChainBase - 6])) : Lang.T(a.Name);
                 // The grid index is tab * 1000 + row * 100 + column: tab 3, row 7, column 2 give
                 // 3702.
-                var r = New(a.Id, nm, a.Type, a.Time, a.In, a.InN, a.Out, a.OutN, (enrichmentTab ? enrichTab : preciousTab) * 1000 + a.Row * 100 + col);
+                var r = New(a.Id, name, a.Type, a.Time, a.In, a.InN, a.Out, a.OutN, (enrichmentTab ? enrichTab : preciousTab) * 1000 + a.Row * 100 + col);
                 r.Description = Lang.T(Describe(a.Id));
                 // Only one-input smelting is hand-made, and only where recipe 3 exists and is
                 // hand-made.
-                r.Handcraft = a.Type == 1 && a.In.Length == 1 && LDB.recipes.Select(3) != null && LDB.recipes.Select(3).Handcraft;
-                cf(a.In, a.Out);
+                r.Handcraft = a.Type == Tables.Smelt && a.In.Length == 1 && LDB.recipes.Select(3) != null && LDB.recipes.Select(3).Handcraft;
+                Link(a.In, a.Out);
                 if (a.Badge != null) Mark(r, a.Out[0], a.Badge);
                 made.Add(r); unlocks[a.Tech].Add(r.ID);
             }
@@ -128,7 +128,7 @@ namespace OreEnrichment
                 int tab = v.Tab == 1 ? enrichTab : preciousTab;
                 // Rows 2 to 4 share one group, so the dust, ingot and combined variants of a part
                 // sit in the same column.
-                ch(v, normal, () => tab * 1000 + v.Row * 100 + cg(v.Tab + ":" + (v.Row >= 2 && v.Row <= 4 ? 2 : v.Row), v.Product));
+                MakeVariant(v, normal, () => tab * 1000 + v.Row * 100 + Column(v.Tab + ":" + (v.Row >= 2 && v.Row <= 4 ? 2 : v.Row), v.Product));
             }
 
             // The free cells for the linked recipes: rows 5 to 7 of the
@@ -154,15 +154,15 @@ namespace OreEnrichment
             // load.
             candidates.Sort((a, b) => a.Value.Tech != b.Value.Tech ? a.Value.Tech.CompareTo(b.Value.Tech) : a.Key.GridIndex != b.Key.GridIndex ? a.Key.GridIndex.CompareTo(b.Key.GridIndex) : a.Key.ID.CompareTo(b.Key.ID));
             int next = 0;
-            int noted = 0;
+            int linked = 0;
             // next moves on only when a cell is taken. Once all 140 are used, the grid gives 0 and
             // the rest count as no room.
-            foreach (KeyValuePair<RecipeProto, Variant> c in candidates) if (ch(c.Value, c.Key, () => next < cells.Count ? cells[next++] : 0)) noted++;
+            foreach (KeyValuePair<RecipeProto, Variant> c in candidates) if (MakeVariant(c.Value, c.Key, () => next < cells.Count ? cells[next++] : 0)) linked++;
 
             // The tech each of the four techs also needs.
-            int[] rung =
+            int[] gates =
             {
-                Plugin.TechUnlocking(1116),
+                Plugin.TechUnlocking(Tables.Acid),
                 Plugin.TechUnlocking(1303),
                 Plugin.TechUnlocking(1303),
                 Gate(Nitric, HCl, Ammonia, Oxygen)
@@ -174,7 +174,7 @@ namespace OreEnrichment
                 // Tech 3 follows the enrichment tech; the others the latest one made before them,
                 // else the crushing tech: 1982 follows 1981, or 1980 when 1981 has no recipes.
                 int prev = i == 3 ? afterEnrichment : techs.Count > 0 ? techs[techs.Count - 1].ID : afterCrushing;
-                TechProto tech = Plugin.NewTech(TechBase + i, Lang.T(TechNames[i]), Lang.T(TechDescs[i]), "BUGOreEnrichment/" + (i == 3 ? "tab" : "tab-precious"), prev, rung[i], i + 2, unlocks[i].ToArray(), new Vector2(x0 + i * dx, y));
+                TechProto tech = Plugin.NewTech(TechBase + i, Lang.T(TechNames[i]), Lang.T(TechDescs[i]), Plugin.IconRoot + (i == 3 ? "tab" : "tab-precious"), prev, gates[i], i + 2, unlocks[i].ToArray(), new Vector2(x0 + i * dx, y));
                 techs.Add(tech);
             }
             // Each recipe is preloaded at its offset from the value Append returns, so made must
@@ -184,11 +184,11 @@ namespace OreEnrichment
             for (int i = 0; i < made.Count; i++) made[i].Preload(firstId + i);
 
             // Recipes left without an icon are reported.
-            var missing2 = new List<string>();
-            foreach (RecipeProto r in made) if (r.iconSprite == null) missing2.Add(r.ID + " " + r.Name);
-            if (missing2.Count > 0) Plugin.Log.LogWarning("Gold and silver recipes without a picture: " + string.Join(", ", missing2.ToArray()));
+            var noPicture = new List<string>();
+            foreach (RecipeProto r in made) if (r.iconSprite == null) noPicture.Add(r.ID + " " + r.Name);
+            if (noPicture.Count > 0) Plugin.Log.LogWarning("Gold and silver recipes without a picture: " + string.Join(", ", noPicture.ToArray()));
 
-            Plugin.Log.LogInfo("Gold and silver: " + made.Count + " recipes (" + noted + " of " + candidates.Count + " recipes with electronic parts) and " + techs.Count + " techs; " + missing + " left out (no such item or normal recipe here), " + taken + " ids taken, " + loops + " would close a loop, " + noRoom + " no free cell");
+            Plugin.Log.LogInfo("Gold and silver: " + made.Count + " recipes (" + linked + " of " + candidates.Count + " recipes with electronic parts) and " + techs.Count + " techs; " + missing + " left out (no such item or normal recipe here), " + taken + " ids taken, " + loops + " would close a loop, " + noRoom + " no free cell");
             // Adding the made ids lets the linked copies, at 7000 + id, be passed by too.
             foreach (RecipeProto r in made) mine.Add(r.ID);
             return mine;
@@ -249,7 +249,7 @@ namespace OreEnrichment
         // A bare recipe with the given items and place.
         internal static RecipeProto New(int id, string name, int type, int time, int[] items, int[] counts, int[] results, int[] resultCounts, int grid)
         {
-            var r = new RecipeProto { ID = id, Name = name, Description = "", Type = (ERecipeType)(byte)type, Handcraft = false, Explicit = true, TimeSpend = time, Items = items, ItemCounts = counts, Results = results, ResultCounts = resultCounts, GridIndex = grid, IconPath = "", IconTag = "" };
+            var r = new RecipeProto { ID = id, Name = name, Description = "", Type = (ERecipeType)type, Handcraft = false, Explicit = true, TimeSpend = time, Items = items, ItemCounts = counts, Results = results, ResultCounts = resultCounts, GridIndex = grid, IconPath = "", IconTag = "" };
             r.NonProductive = false;
             return r;
         }
@@ -258,7 +258,7 @@ namespace OreEnrichment
         internal static void Mark(RecipeProto r, int item, string badge)
         {
             plain[r.ID] = item;
-            r.IconPath = "BUGOreEnrichment/pv/" + r.ID;
+            r.IconPath = Plugin.IconRoot + "pv/" + r.ID;
             // The icon is looked up when the lambda runs, not now.
             Catalysis.Mark(r, () => IconFor(r.ID), badge);
         }

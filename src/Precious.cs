@@ -51,23 +51,22 @@ namespace OreEnrichment
         // gives as much copper as smelting and leaves the slime besides.
         public static List<Alt> Chain()
         {
-            // Copper dust is the dust of ore index 1 in Tables.
-            int copper = Tables.Dust(1);
+            int copper = Tables.Dust(Tables.Copper);
             var chain = new List<Alt>
             {
-                new Alt { Id = ChainBase, Type = 2, Time = 240, Row = 1, Col = 1, Name = "Electrolytic Copper Refining", In = new[] { copper, 1116 }, InN = new[] { 4, 1 }, Out = new[] { Slime, 1104 }, OutN = new[] { 2, 4 } },
-                new Alt { Id = 9602,        Type = 2, Time = 180, Row = 1, Col = 2, Name = "Anode Slime Leaching",     In = new[] { Slime, 1116 }, InN = new[] { 2, 1 }, Out = new[] { GoldDust, SilverDust }, OutN = new[] { 1, 2 } },
-                new Alt { Id = 9603,        Type = 1, Time = 90,  Row = 1, Col = 3, Name = "Gold Smelting",             In = new[] { GoldDust },    InN = new[] { 1 },    Out = new[] { GoldIngot },       OutN = new[] { 1 } },
-                new Alt { Id = 9604,        Type = 1, Time = 90,  Row = 1, Col = 4, Name = "Silver Smelting",           In = new[] { SilverDust },  InN = new[] { 1 },    Out = new[] { SilverIngot },     OutN = new[] { 1 } },
-                new Alt { Id = 9605,        Type = 2, Time = 180, Row = 1, Col = 5, Tech = 3, Name = "Nitric Acid Parting",      Badge = "badge-fluid", In = new[] { Slime, Nitric }, InN = new[] { 2, 1 }, Out = new[] { GoldDust, SilverDust }, OutN = new[] { 2, 3 } },
-                new Alt { Id = 9606,        Type = 2, Time = 180, Row = 1, Col = 6, Tech = 3, Name = "Wohlwill Gold Refining",   Badge = "badge-fluid", In = new[] { GoldDust, HCl }, InN = new[] { 2, 1 },   Out = new[] { GoldIngot },     OutN = new[] { 3 } },
+                new Alt { Id = ChainBase, Type = Tables.Chemical, Time = 240, Row = 1, Col = 1, Name = "Electrolytic Copper Refining", In = new[] { copper, Tables.Acid }, InN = new[] { 4, 1 }, Out = new[] { Slime, 1104 }, OutN = new[] { 2, 4 } },
+                new Alt { Id = 9602,        Type = Tables.Chemical, Time = 180, Row = 1, Col = 2, Name = "Anode Slime Leaching",     In = new[] { Slime, Tables.Acid }, InN = new[] { 2, 1 }, Out = new[] { GoldDust, SilverDust }, OutN = new[] { 1, 2 } },
+                new Alt { Id = 9603,        Type = Tables.Smelt, Time = 90,  Row = 1, Col = 3, Name = "Gold Smelting",             In = new[] { GoldDust },    InN = new[] { 1 },    Out = new[] { GoldIngot },       OutN = new[] { 1 } },
+                new Alt { Id = 9604,        Type = Tables.Smelt, Time = 90,  Row = 1, Col = 4, Name = "Silver Smelting",           In = new[] { SilverDust },  InN = new[] { 1 },    Out = new[] { SilverIngot },     OutN = new[] { 1 } },
+                new Alt { Id = 9605,        Type = Tables.Chemical, Time = 180, Row = 1, Col = 5, Tech = 3, Name = "Nitric Acid Parting",      Badge = "badge-fluid", In = new[] { Slime, Nitric }, InN = new[] { 2, 1 }, Out = new[] { GoldDust, SilverDust }, OutN = new[] { 2, 3 } },
+                new Alt { Id = 9606,        Type = Tables.Chemical, Time = 180, Row = 1, Col = 6, Tech = 3, Name = "Wohlwill Gold Refining",   Badge = "badge-fluid", In = new[] { GoldDust, HCl }, InN = new[] { 2, 1 },   Out = new[] { GoldIngot },     OutN = new[] { 3 } },
             };
             // Washing ids run up from 9607. With more than 13 ores they would reach VariantBase
             // 9620, and Describe and Generate take the ore index from the id.
             for (int i = 0; i < Tables.Ores.Length; i++)
                 chain.Add(new Alt
                 {
-                    Id = 9607 + i, Type = 2, Time = 180, Row = 7, Col = i + 1, Tech = 3,
+                    Id = 9607 + i, Type = Tables.Chemical, Time = 180, Row = 7, Col = i + 1, Tech = 3,
                     Name = Tables.OreNames[i] + " Ore Seawater Washing", Badge = "badge-sea",
                     In = new[] { Tables.Ores[i], Seawater }, InN = new[] { 4, 2 },
                     Out = new[] { Tables.Dust(i), Salt }, OutN = new[] { 6, 1 }
@@ -154,12 +153,12 @@ namespace OreEnrichment
             // and recipe type.
             int[][] fluids =
             {
-                new[] { 1103, 1101,           0,              Oxygen,   1 },
-                new[] { 1104, Tables.Ores[1], Tables.Dust(1), Ammonia,  2 },
-                new[] { 1106, Tables.Ores[5], Tables.Dust(5), HCl,      2 },
-                new[] { 1105, Tables.Ores[4], Tables.Dust(4), HCl,      2 },
-                new[] { 1110, Tables.Ores[2], Tables.Dust(2), NaOH,     1 },
-                new[] { 1108, Tables.Ores[2], Tables.Dust(2), CO2,      4 }
+                new[] { 1103, 1101,                         0,                            Oxygen,   Tables.Smelt },
+                new[] { 1104, Tables.Ores[Tables.Copper],   Tables.Dust(Tables.Copper),   Ammonia,  Tables.Chemical },
+                new[] { 1106, Tables.Ores[Tables.Titanium], Tables.Dust(Tables.Titanium), HCl,      Tables.Chemical },
+                new[] { 1105, Tables.Ores[Tables.Silicon],  Tables.Dust(Tables.Silicon),  HCl,      Tables.Chemical },
+                new[] { 1110, Tables.Ores[Tables.Stone],    Tables.Dust(Tables.Stone),    NaOH,     Tables.Smelt },
+                new[] { 1108, Tables.Ores[Tables.Stone],    Tables.Dust(Tables.Stone),    CO2,      Tables.Assemble }
             };
             for (int i = 0; i < fluids.Length; i++)
                 variants.Add(new Variant
@@ -167,7 +166,7 @@ namespace OreEnrichment
                     Id = id++, Product = fluids[i][0], Ore = fluids[i][1], Dust = fluids[i][2],
                     BatchesIn = FluidIn, BatchesOut = FluidOut,
                     Type = fluids[i][4],
-                    Extra = new[] { fluids[i][3] }, ExtraN = new[] { 2 },
+                    Extra = new[] { fluids[i][3] }, ExtraN = new[] { FluidAmount },
                     Tab = 1, Row = 6, Col = i + 1, Tech = 3,
                     Badge = "badge-fluid", Suffix = " (Fluid)"
                 });
