@@ -125,11 +125,11 @@ namespace OreEnrichment
             var pending = new Stack<int>(from);
             while (pending.Count > 0)
             {
-                int target = pending.Pop();
-                if (!seen.Add(target)) continue;
-                if (targets.Contains(target)) return true;
+                int item = pending.Pop();
+                if (!seen.Add(item)) continue;
+                if (targets.Contains(item)) return true;
                 HashSet<int> outputs;
-                if (makes.TryGetValue(target, out outputs))
+                if (makes.TryGetValue(item, out outputs))
                     foreach (int output in outputs) pending.Push(output);
             }
             return false;
@@ -424,17 +424,17 @@ namespace OreEnrichment
             // Longest prerequisite chain, memoized by tech id. Storing 0 before recursing stops
             // cycles. A tech with no prerequisites has depth 0; one whose deepest prerequisite has
             // depth 2 has depth 3.
-            int Depth(TechProto hs)
+            int Depth(TechProto tech)
             {
-                if (hs == null) return 0;
+                if (tech == null) return 0;
                 int depth;
-                if (techDepth.TryGetValue(hs.ID, out depth)) return depth;
-                techDepth[hs.ID] = 0;
+                if (techDepth.TryGetValue(tech.ID, out depth)) return depth;
+                techDepth[tech.ID] = 0;
                 int d = 0;
-                foreach (var list in new[] { hs.PreTechs, hs.PreTechsImplicit })
+                foreach (var list in new[] { tech.PreTechs, tech.PreTechsImplicit })
                     if (list != null)
                         foreach (int p in list) d = Math.Max(d, Depth(LDB.techs.Select(p)) + 1);
-                return techDepth[hs.ID] = d;
+                return techDepth[tech.ID] = d;
             }
 
             var earliest = new Dictionary<int, int>();
@@ -461,9 +461,9 @@ namespace OreEnrichment
             {
                 if (r == null || skip.Contains(r.ID) || r.ID > MaxSourceId) continue;
                 // Candidates need a grid index of at least 1101, inputs, outputs and room for the
-                // catalyst, which means inputs plus outputs plus one may be at most 7.
+                // catalyst, which means inputs plus outputs plus one may be at most Precious.MaxIcons.
                 if (r.GridIndex < 1101 || r.Items == null || r.Items.Length == 0 || r.Results == null || r.Results.Length == 0
-                    || r.Items.Length + r.Results.Length + 1 > 7 || r.Type == ERecipeType.Fractionate || r.Type == ERecipeType.Exchange || r.Type == ERecipeType.PhotonStore || r.Type == ERecipeType.None)
+                    || r.Items.Length + r.Results.Length + 1 > Precious.MaxIcons || r.Type == ERecipeType.Fractionate || r.Type == ERecipeType.Exchange || r.Type == ERecipeType.PhotonStore || r.Type == ERecipeType.None)
                     continue;
                 // Any product without an item entry rules the recipe out; buildable is set when
                 // any product can be built.
@@ -475,13 +475,13 @@ namespace OreEnrichment
                     buildable |= item != null && item.CanBuild;
                 }
                 if (missing) continue;
-                int grid = r.GridIndex % 1000 / 100;
-                // A buildable recipe is skipped when a recipe exists at IdBase - 3000 + id, for
+                int row = r.GridIndex % 1000 / 100;
+                // A buildable recipe is skipped when a recipe exists at Precious.RuleBase + id, for
                 // example 8001 for source 1001.
-                if (buildable && LDB.recipes.Exist(IdBase - 3000 + r.ID)) continue;
+                if (buildable && LDB.recipes.Exist(Precious.RuleBase + r.ID)) continue;
                 // Buildable recipes also need at least two inputs, a row of 1 to 8 and a nonzero
                 // column.
-                if (buildable && (r.Items.Length < 2 || grid < 1 || grid > 8 || r.GridIndex % 100 == 0)) continue;
+                if (buildable && (r.Items.Length < 2 || row < 1 || row > 8 || r.GridIndex % 100 == 0)) continue;
                 chosen.Add(r);
             }
             // Sorting by grid index and then by id keeps the order of cell assignment fixed from
@@ -533,12 +533,12 @@ namespace OreEnrichment
                 {
                     ID = IdBase + source.ID,
                     Name = name + Lang.T(" (Catalysed)"),
-                    Description = Lang.F("{0} {1} from three batches of the inputs and 1 {2}. The normal recipe makes {3} from the same inputs.\nRuns in the same building as the normal recipe.", gained[0], ore, cat, source.ResultCounts[0] * 3),
+                    Description = Lang.F("{0} {1} from three batches of the inputs and 1 {2}. The normal recipe makes {3} from the same inputs.\nRuns in the same building as the normal recipe.", gained[0], ore, cat, source.ResultCounts[0] * Batches),
                     Type = source.Type, Handcraft = false, Explicit = true,
                     TimeSpend = source.TimeSpend * (Batches + 1),
                     Items = items, ItemCounts = counts, Results = (int[])source.Results.Clone(), ResultCounts = gained,
                     GridIndex = tabs[generated / CellsPerTab] * 1000 + (generated % CellsPerTab / 14 + 1) * 100 + generated % 14 + 1,
-                    IconPath = "BUGOreEnrichment/cat/" + source.ID,
+                    IconPath = Plugin.IconRoot + "cat/" + source.ID,
                     IconTag = "", NonProductive = source.NonProductive
                 };
                 // Kept so IconFor can take the copy's picture from its source.
@@ -558,7 +558,7 @@ namespace OreEnrichment
                 stages[i] = Plugin.NewTech(TechBase + i,
                     Lang.T(TechNames[i]),
                     Lang.F("Catalysed copies of recipes: three batches of the inputs and one catalyst give four batches of the products, in the same building. This stage covers recipes of its research level and uses {0} where the recipe does not already contain it.", cat),
-                    "BUGOreEnrichment/tab-cat", i == 0 ? 0 : stages[i - 1].ID, Plugin.TechUnlocking(Catalysts[i]),
+                    Plugin.IconRoot + "tab-cat", i == 0 ? 0 : stages[i - 1].ID, Plugin.TechUnlocking(Catalysts[i]),
                     i + 1, byStage[i].ToArray(), new Vector2(x0 + i * dx, y));
             }
             // Copies are appended first, and Preload then receives firstId plus each copy's
