@@ -164,13 +164,13 @@ public static class Recycling
         var list = new List<Group>();
         // Groups are ordered by their lowest grid index, and those past the sixth are dropped,
         // since there are only six sources.
-        foreach (var tank in ammo.Where(a => a.Key != 0 && a.Grid > 0).GroupBy(a => a.Key)
+        foreach (var kind in ammo.Where(a => a.Key != 0 && a.Grid > 0).GroupBy(a => a.Key)
                      .OrderBy(g => g.Min(a => a.Grid)).Take(AmmoSources.Length))
         {
             // Sources are given by position, so the first group gets 5201, the second 5202, and so
             // on.
-            var g = new Group { Name = AmmoNames.TryGetValue(tank.Key, out var n) ? n : null, Source = AmmoSources[list.Count] };
-            var items = tank.OrderBy(a => a.Grid).ToList();
+            var g = new Group { Name = AmmoNames.TryGetValue(kind.Key, out var n) ? n : null, Source = AmmoSources[list.Count] };
+            var items = kind.OrderBy(a => a.Grid).ToList();
             // A new grid row, or a column that skips one, starts the bonus items. For example,
             // 1301, 1302, 1304 put 1304 in Bonus, and every later item follows it.
             for (var i = 0; i < items.Count; i++)
@@ -201,7 +201,7 @@ public static class Recycling
             g.Main.AddRange(items.Skip(k).Take(size));
             k += size;
             // Plan makes at most three steps per group, so numbering advances by at most three.
-            first += Math.Min(3, size);
+            first += Math.Min(MaxLevels, size);
             list.Add(g);
         }
         return list;
@@ -241,7 +241,7 @@ public static class Recycling
         foreach (var g in groups)
         {
             var count = g.Main.Count;
-            var steps = Math.Min(3, count);
+            var steps = Math.Min(MaxLevels, count);
             var taken = 0;
             for (var s = 1; s <= steps; s++)
             {
@@ -310,10 +310,10 @@ public static class Recycling
     {
         // Recipes with a missing array, or with an id that Mine matches, are left out of the cost
         // model.
-        var products = LDB.recipes.dataArray.Where(x => x?.Items is { } && x.Results is { } && x.ItemCounts is { } && x.ResultCounts is { } && !Mine(x.ID))
+        var costed = LDB.recipes.dataArray.Where(x => x?.Items is { } && x.Results is { } && x.ItemCounts is { } && x.ResultCounts is { } && !Mine(x.ID))
             .Select(x => new Recipe { In = x.Items, InN = x.ItemCounts, Out = x.Results, OutN = x.ResultCounts, Type = (int)x.Type }).ToList();
         var types = new Dictionary<int, int>();
-        var costs = Costs(products, FixedCosts, types);
+        var costs = Costs(costed, FixedCosts, types);
         // An item with no derivable cost is infinite, which keeps it out of Groups.
         double cost(int id) => costs.TryGetValue(id, out var c) ? c : double.PositiveInfinity;
         // A missing type, or type 0, 6, 7 or 8, falls back to 4.
@@ -324,19 +324,19 @@ public static class Recycling
 
         // Maps each input to every output of the recipes that consume it. This graph is passed to
         // Catalysis.Reaches.
-        var tried = new Dictionary<int, HashSet<int>>();
-        foreach (var p in products)
+        var makes = new Dictionary<int, HashSet<int>>();
+        foreach (var p in costed)
             foreach (var i in p.In)
             {
-                if (!tried.TryGetValue(i, out var h)) tried[i] = h = new HashSet<int>();
+                if (!makes.TryGetValue(i, out var h)) makes[i] = h = new HashSet<int>();
                 foreach (var o in p.Out) h.Add(o);
             }
         // Outputs of non-productive recipes, which mark the new recipes that make them as
         // non-productive too.
-        var noGood = new HashSet<int>();
+        var nonProductive = new HashSet<int>();
         foreach (var x in LDB.recipes.dataArray)
             if (x is { NonProductive: true, Results: { } r } && !Mine(x.ID))
-                foreach (var o in r) noGood.Add(o);
+                foreach (var o in r) nonProductive.Add(o);
 
         var recipes = new List<RecipeProto>();
         var techs = new List<TechProto>();
@@ -355,7 +355,7 @@ public static class Recycling
             // id is already taken, or when Catalysis.Reaches holds for its outputs and source.
             if (n >= Count || skip.Contains(p.Group) || source is null
                 || LDB.recipes.Exist(id) || LDB.techs.Exist(tech)
-                || Catalysis.Reaches(tried, p.Out, new[] { p.Group.Source }))
+                || Catalysis.Reaches(makes, p.Out, new[] { p.Group.Source }))
             {
                 // Removing the name from prev also blocks later rows of the same split group,
                 // which would chain from it.
@@ -374,7 +374,7 @@ public static class Recycling
                 tab * 1000 + p.Group.Row * 100 + col);
             // The recipe is non-productive if any output can be built or is made by a
             // non-productive recipe.
-            r.NonProductive = HasNonProductiveOutput(p.Out, o => LDB.items.Select(o)?.CanBuild == true, noGood.Contains);
+            r.NonProductive = HasNonProductiveOutput(p.Out, o => LDB.items.Select(o)?.CanBuild == true, nonProductive.Contains);
             r.Description = Lang.T("Turns Dark Fog drops into finished items worth about as much as the drops; the harder the item, the more drops it takes.");
             Precious.Mark(r, p.Hardest, "badge-recycle");
             recipes.Add(r);
@@ -386,7 +386,7 @@ public static class Recycling
             var reach = Plugin.TechUnlockingLatest(p.Out);
             techs.Add(Plugin.NewTech(tech, Lang.F("Dark Fog Recycling: {0} {1}", name, Number(p.Shown)),
                 Lang.F("Turns {0} into {1}, in the building that makes them; each recipe is worth about as much as its drops.", source.name, name),
-                string.IsNullOrEmpty(hardest?.IconPath) ? "BUGOreEnrichment/tab-recycle" : hardest.IconPath,
+                string.IsNullOrEmpty(hardest?.IconPath) ? Plugin.IconRoot + "tab-recycle" : hardest.IconPath,
                 after, reach > 0 ? reach : Plugin.TechUnlocking(p.Hardest), Math.Min(MaxLevels * 2, p.Number + 1), new[] { id },
                 new Vector2(x0 + (col - 1) * dx, y0 - (p.Group.Row - 1) * dy)));
             // Set only after the step is kept, so the next step chains to a tech that exists.
@@ -408,7 +408,7 @@ public static class Recycling
     internal static void Generate(Vector2 position, int after) => Plugin.Insert(Plugin.NewTech(TechId,
         Lang.T("Dark Fog Recycling"),
         Lang.T("Opens the research that turns Dark Fog drops into ammunition, matrices, fuel rods, Dyson sphere parts, combat units and buildings."),
-        "BUGOreEnrichment/tab-recycle", after, after, 2, new int[0], position));
+        Plugin.IconRoot + "tab-recycle", after, after, 2, new int[0], position));
 
     /// <summary>
     /// Steps 1 to 10 show as Roman numerals and larger ones as digits; 0 gives an empty string.
