@@ -45,13 +45,13 @@ namespace OreEnrichment
         {
             // Base ores 0 to 5 take DustBase plus the index, and later ores continue from
             // MoreDustBase, e.g. ore 8 gives 9462 + 2 = 9464.
-            return ore < 6 ? 9451 + ore : 9462 + ore - 6;
+            return ore < BaseOres ? DustBase + ore : MoreDustBase + ore - BaseOres;
         }
         public static bool Rare(int ore) { return ore >= 8; }
         /// <summary>
         /// Base and rare ores always exist; indices 6 and 7 exist only with genesis.
         /// </summary>
-        public static bool Exists(int ore, bool genesis) { return genesis || ore < 6 || Rare(ore); }
+        public static bool Exists(int ore, bool genesis) { return genesis || ore < BaseOres || Rare(ore); }
 
         /// <summary>
         /// Per tier, how many dust the normal recipe's amount counts as; it is stored as Alt.Normal
@@ -80,22 +80,22 @@ namespace OreEnrichment
         // Per product: {output, main input, main input count, time}, the additives of the
         // three tiers, the factory types of the three tiers and their Gb machine types.
         static readonly int[][][] Products = {
-            new [] { new [] {1101, Dust(0), 1, 60}, new [] {1120}, new [] {1120, Dust(2)}, new [] {1011}, new [] {1, 1, 1}, new [] {0, 11, GbPlasmaFurnace} },
-            new [] { new [] {1102, Dust(0), 1, 90}, new [] {Dust(3)}, new [] {1120}, new [] {1016}, new [] {1, 1, 5}, new [] {0, 11, 0} },
-            new [] { new [] {1104, Dust(1), 1, 60}, new [] {1116}, new [] {1116, Dust(0)}, new [] {1117}, new [] {2, 2, 2}, new [] {0, 0, GbPolymer} },
-            new [] { new [] {1108, Dust(2), 1, 60}, new [] {Dust(3)}, new [] {1000}, new [] {1116}, new [] {1, 4, 2}, new [] {0, 0, 0} },
-            new [] { new [] {1110, Dust(2), 2, 120}, new [] {Dust(4)}, new [] {1116}, new [] {1013}, new [] {1, 2, 1}, new [] {0, 0, GbFurnace} },
-            new [] { new [] {1109, Dust(3), 2, 120}, new [] {1120}, new [] {1114}, new [] {1011}, new [] {1, 3, 2}, new [] {0, 0, GbPolymer} },
-            new [] { new [] {1105, Dust(4), 2, 120}, new [] {Dust(3)}, new [] {1109}, new [] {1120, 1014}, new [] {1, 1, 2}, new [] {GbFurnace, GbFurnace, 0} },
-            new [] { new [] {1106, Dust(5), 2, 120}, new [] {1116}, new [] {1116, Dust(3)}, new [] {1120, 1015}, new [] {2, 2, 1}, new [] {0, 0, GbPlasmaFurnace} },
-            new [] { new [] {1103, 1101, 3, 180}, new [] {Dust(3)}, new [] {1109}, new [] {1012}, new [] {1, 1, 1}, new [] {0, 11, GbPlasmaFurnace} },
-            new [] { new [] {6203, Dust(6), 1, 60}, new [] {Dust(3)}, new [] {NaOH}, new [] {1116}, new [] {1, 2, 2}, new [] {0, 0, 0} },
-            new [] { new [] {7705, Dust(7), 1, 60}, new [] {1120}, new [] {HCl}, new [] {1116}, new [] {1, 2, 2}, new [] {GbPlasmaFurnace, 0, 0} },
-            new [] { new [] {1112, Dust(8), 1, 45}, new [] {1120}, new [] {1109}, null, new [] {1, 1, 0}, new [] {GbFurnace, GbFurnace, 0} },
-            new [] { new [] {1113, Dust(9), 1, 45}, new [] {Dust(4)}, new [] {1120}, null, new [] {1, 1, 0}, new [] {GbFurnace, GbFurnace, 0} },
-            new [] { new [] {1123, Dust(10), 1, 60}, new [] {1000}, new [] {1116}, null, new [] {2, 2, 0}, new [] {0, 0, 0} },
-            new [] { new [] {1124, Dust(11), 1, 120}, new [] {1120}, new [] {1116}, null, new [] {2, 2, 0}, new [] {0, 0, 0} },
-            new [] { new [] {1206, Dust(12), 6, 120}, new [] {Dust(0)}, new [] {1109}, null, new [] {4, 4, 0}, new [] {9, 9, 0} },
+            new [] { new [] {1101, Dust(Iron), 1, 60}, new [] {Hydrogen}, new [] {Hydrogen, Dust(Stone)}, new [] {FireIce}, new [] {Smelt, Smelt, Smelt}, new [] {0, GbFurnace, GbPlasmaFurnace} },
+            new [] { new [] {1102, Dust(Iron), 1, 90}, new [] {Dust(Coal)}, new [] {Hydrogen}, new [] {Unipolar}, new [] {Smelt, Smelt, Particle}, new [] {0, GbFurnace, 0} },
+            new [] { new [] {1104, Dust(Copper), 1, 60}, new [] {Acid}, new [] {Acid, Dust(Iron)}, new [] {Organic}, new [] {Chemical, Chemical, Chemical}, new [] {0, 0, GbPolymer} },
+            new [] { new [] {1108, Dust(Stone), 1, 60}, new [] {Dust(Coal)}, new [] {Water}, new [] {Acid}, new [] {Smelt, Assemble, Chemical}, new [] {0, 0, 0} },
+            new [] { new [] {1110, Dust(Stone), 2, 120}, new [] {Dust(Silicon)}, new [] {Acid}, new [] {Fractal}, new [] {Smelt, Chemical, Smelt}, new [] {0, 0, GbFurnace} },
+            new [] { new [] {1109, Dust(Coal), 2, 120}, new [] {Hydrogen}, new [] {Oil}, new [] {FireIce}, new [] {Smelt, Refine, Chemical}, new [] {0, 0, GbPolymer} },
+            new [] { new [] {1105, Dust(Silicon), 2, 120}, new [] {Dust(Coal)}, new [] {Graphite}, new [] {Hydrogen, Grating}, new [] {Smelt, Smelt, Chemical}, new [] {GbFurnace, GbFurnace, 0} },
+            new [] { new [] {1106, Dust(Titanium), 2, 120}, new [] {Acid}, new [] {Acid, Dust(Coal)}, new [] {Hydrogen, Spiniform}, new [] {Chemical, Chemical, Smelt}, new [] {0, 0, GbPlasmaFurnace} },
+            new [] { new [] {1103, 1101, 3, 180}, new [] {Dust(Coal)}, new [] {Graphite}, new [] {Kimberlite}, new [] {Smelt, Smelt, Smelt}, new [] {0, GbFurnace, GbPlasmaFurnace} },
+            new [] { new [] {6203, Dust(Aluminium), 1, 60}, new [] {Dust(Coal)}, new [] {NaOH}, new [] {Acid}, new [] {Smelt, Chemical, Chemical}, new [] {0, 0, 0} },
+            new [] { new [] {7705, Dust(Niobium), 1, 60}, new [] {Hydrogen}, new [] {HCl}, new [] {Acid}, new [] {Smelt, Chemical, Chemical}, new [] {GbPlasmaFurnace, 0, 0} },
+            new [] { new [] {1112, Dust(KimberliteOre), 1, 45}, new [] {Hydrogen}, new [] {Graphite}, null, new [] {Smelt, Smelt, 0}, new [] {GbFurnace, GbFurnace, 0} },
+            new [] { new [] {1113, Dust(FractalOre), 1, 45}, new [] {Dust(Silicon)}, new [] {Hydrogen}, null, new [] {Smelt, Smelt, 0}, new [] {GbFurnace, GbFurnace, 0} },
+            new [] { new [] {1123, Dust(FireIceOre), 1, 60}, new [] {Water}, new [] {Acid}, null, new [] {Chemical, Chemical, 0}, new [] {0, 0, 0} },
+            new [] { new [] {1124, Dust(SpiniformOre), 1, 120}, new [] {Hydrogen}, new [] {Acid}, null, new [] {Chemical, Chemical, 0}, new [] {0, 0, 0} },
+            new [] { new [] {1206, Dust(UnipolarOre), 6, 120}, new [] {Dust(Iron)}, new [] {Graphite}, null, new [] {Assemble, Assemble, 0}, new [] {GbPrecision, GbPrecision, 0} },
         };
         public const int MoreDustBase = 9462, MoreCrushBase = 9548, MoreWashBase = 9555, MoreEnrichBase = 9562;
 
@@ -103,7 +103,7 @@ namespace OreEnrichment
         /// Items needed two per batch at tier I: hydrogen, water and the dusts of the six base ores
         /// (9451 to 9456).
         /// </summary>
-        public static bool Plentiful(int item) { return item == Hydrogen || item == Water || item >= 9451 && item < 9457; }
+        public static bool Plentiful(int item) { return item == Hydrogen || item == Water || item >= DustBase && item < DustBase + BaseOres; }
         /// <summary>
         /// Crushing and washing recipes (Tech 0) get a fixed text chosen by input count and rarity;
         /// rare ores list only two tiers because their product rows have no tier III additive.
@@ -170,11 +170,11 @@ namespace OreEnrichment
                 c++;
                 // Crushing turns 1 ore into 1 dust in an assembler in row 1; washing, below it in
                 // row 2, takes 2 ore and 1 water for 3 dust.
-                extra.Add(new Alt {Id = ore < 6 ? 9501 + ore : 9548 + ore - 6, Type = Assemble, Time = 30,
+                extra.Add(new Alt {Id = ore < BaseOres ? CrushBase + ore : MoreCrushBase + ore - BaseOres, Type = Assemble, Time = 30,
                     Row = 1, Col = c, Ore = ore, Tech = 0, Handcraft = true,
                     Name = OreNames[ore] + " Ore Crushing",
                     In = new[] {Ores[ore]}, InN = new[] {1}, Out = new[] {Dust(ore)}, OutN = new[] {1}});
-                extra.Add(new Alt {Id = ore < 6 ? 9511 + ore : 9555 + ore - 6, Type = Chemical, Time = 90,
+                extra.Add(new Alt {Id = ore < BaseOres ? WashBase + ore : MoreWashBase + ore - BaseOres, Type = Chemical, Time = 90,
                     Row = 2, Col = c, Ore = ore, Tech = 0, Name = OreNames[ore] + " Ore Washing",
                     In = new[] {Ores[ore], Water}, InN = new[] {2, 1},
                     Out = new[] {Dust(ore)}, OutN = new[] {3}});
@@ -200,7 +200,7 @@ namespace OreEnrichment
                     // 9566. Rare products go to rows 6 to 8, starting at column RareCol (product
                     // 11 lands in column 8); all others go to rows 3 to 5 at column p + 1. Time
                     // scales with output, e.g. 60 × 6 = 360 at tier I.
-                    extra.Add(new Alt {Id = p < 9 ? 9521 + p * 3 + tech : 9562 + (p - 9) * 3 + tech,
+                    extra.Add(new Alt {Id = p < 9 ? EnrichBase + p * 3 + tech : MoreEnrichBase + (p - 9) * 3 + tech,
                         Type = Products[p][4][tech], GbType = Products[p][5][tech],
                         Time = main[3] * TierOut[tech], Row = (rare ? 6 : 3) + tech,
                         Col = rare ? RareCol + p - 11 : p + 1, Tech = tech + 1,
