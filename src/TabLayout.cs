@@ -34,7 +34,7 @@ namespace OreEnrichment
         /// <summary>
         /// Running after those patches lets the positions set here win.
         /// </summary>
-        [HarmonyPostfix, HarmonyPatch(typeof(UILootFilter), "RefreshWindow"), HarmonyAfter("org.LoShin.GenesisBook", "aaa.bug.dsp.gbcompat")]
+        [HarmonyPostfix, HarmonyPatch(typeof(UILootFilter), "RefreshWindow"), HarmonyAfter(Plugin.GenesisGuid, "aaa.bug.dsp.gbcompat")]
         static void LootFilter(UILootFilter __instance)
         {
             try
@@ -61,7 +61,7 @@ namespace OreEnrichment
             catch (Exception e) { Plugin.Log.LogWarning("Item filter tabs left as they are: " + e.Message); }
         }
 
-        [HarmonyPostfix, HarmonyPatch(typeof(UIReplicatorWindow), "_OnOpen"), HarmonyAfter("dsp.common-api.CommonAPI")]
+        [HarmonyPostfix, HarmonyPatch(typeof(UIReplicatorWindow), "_OnOpen"), HarmonyAfter(CommonAPI.CommonAPIPlugin.GUID)]
         static void Replicator(UIReplicatorWindow __instance)
         {
             try
