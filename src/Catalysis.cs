@@ -209,10 +209,10 @@ namespace OreEnrichment
                 Sprite sprite = e.Value();
                 if (withBadge && sprite != null)
                 {
-                    Sprite badged;
-                    if (!Catalysis.badged.TryGetValue(r.ID, out badged))
-                        Catalysis.badged[r.ID] = badged = Plugin.Badged(sprite, badgeOf[r.ID]);
-                    sprite = badged;
+                    Sprite composite;
+                    if (!badged.TryGetValue(r.ID, out composite))
+                        badged[r.ID] = composite = Plugin.Badged(sprite, badgeOf[r.ID]);
+                    sprite = composite;
                 }
                 // The private _iconSprite field is set by name through Harmony's Traverse.
                 Traverse.Create(r).Field("_iconSprite").SetValue(sprite);
@@ -522,9 +522,9 @@ namespace OreEnrichment
                 if (LDB.recipes.Exist(IdBase + source.ID)) { noCell++; continue; }
                 if (generated >= tabs.Length * CellsPerTab) { noCell++; continue; }
 
-                // ore is empty text when the first product has no item entry.
-                string ore = LDB.items.Select(source.Results[0])?.name ?? "", cat = LDB.items.Select(catalyst).name;
-                string name = string.IsNullOrEmpty(source.name) ? ore : source.name;
+                // product is empty text when the first product has no item entry.
+                string product = LDB.items.Select(source.Results[0])?.name ?? "", cat = LDB.items.Select(catalyst).name;
+                string name = string.IsNullOrEmpty(source.name) ? product : source.name;
                 // Copies fill the tabs in order, 14 per row across 7 rows, so copy number 99 lands
                 // in tabs[1], row 1, column 2. Time and outputs both grow fourfold, so output per
                 // second is unchanged while inputs per second drop to three quarters, plus the
@@ -533,7 +533,7 @@ namespace OreEnrichment
                 {
                     ID = IdBase + source.ID,
                     Name = name + Lang.T(" (Catalysed)"),
-                    Description = Lang.F("{0} {1} from three batches of the inputs and 1 {2}. The normal recipe makes {3} from the same inputs.\nRuns in the same building as the normal recipe.", gained[0], ore, cat, source.ResultCounts[0] * Batches),
+                    Description = Lang.F("{0} {1} from three batches of the inputs and 1 {2}. The normal recipe makes {3} from the same inputs.\nRuns in the same building as the normal recipe.", gained[0], product, cat, source.ResultCounts[0] * Batches),
                     Type = source.Type, Handcraft = false, Explicit = true,
                     TimeSpend = source.TimeSpend * (Batches + 1),
                     Items = items, ItemCounts = counts, Results = (int[])source.Results.Clone(), ResultCounts = gained,

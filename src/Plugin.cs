@@ -240,8 +240,7 @@ namespace OreEnrichment
                     stream.Read(bytes, 0, bytes.Length);
                     var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
                     tex.LoadImage(bytes);
-                    var sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
-                    cached = sprite;
+                    cached = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
                 }
             }
             // Stores and returns the sprite, or null when no resource of that name exists.
