@@ -232,7 +232,7 @@ namespace OreEnrichment
         {
             RecipeProto pick = null;
             foreach (RecipeProto r in LDB.recipes.dataArray)
-                if (r?.Results != null && r.Items != null && r.Results.Length > 0 && r.Results[0] == v.Product && !mine.Contains(r.ID) && r.ID < 10000 && (r.ID < 9501 || r.ID >= 9701) && (v.Ore != 0 ? r.Items.Length == 1 && r.Items[0] == v.Ore : r.GridIndex >= 1101) && (pick == null || r.ID < pick.ID)) pick = r;
+                if (r?.Results != null && r.Items != null && r.Results.Length > 0 && r.Results[0] == v.Product && !mine.Contains(r.ID) && r.ID < Catalysis.IdBase && (r.ID < Tables.CrushBase || r.ID >= 9701) && (v.Ore != 0 ? r.Items.Length == 1 && r.Items[0] == v.Ore : r.GridIndex >= 1101) && (pick == null || r.ID < pick.ID)) pick = r;
             return pick;
         }
 

@@ -88,7 +88,7 @@ namespace OreEnrichment
         {
             // Only ids 1 to 1999 are copied, so the copy's id, 7000 + id, stays between 7001 and
             // 8999. Core parts have their own variants, and the chain's own items never get one.
-            if (recipeId < 1 || recipeId > 1999 || items == null || IsCore(product) || Array.IndexOf(Items, product) >= 0) return null;
+            if (recipeId < 1 || recipeId > Catalysis.MaxSourceId || items == null || IsCore(product) || Array.IndexOf(Items, product) >= 0) return null;
             bool au = false, ag = false;
             // A recipe counts as gold or silver when any input is listed in GoldParts or
             // SilverParts.

@@ -303,7 +303,7 @@ public static class Recycling
 
     // Recipe ids in these ranges are left out.
     private static bool Mine(int id) =>
-        id is > 7000 and < 9000 or >= 9501 and <= 9699 or > 10000 and < 12000;
+        id is > Precious.RuleBase and < 9000 or >= Tables.CrushBase and <= 9699 or > Catalysis.IdBase and < 12000;
 
     // One recipe per planned step, each in the building the step was made in.
     internal static void GenerateLevels(int tab, float x0, float dx, float y0, float dy)
