@@ -56,8 +56,8 @@ namespace OreEnrichment
             {
                 new Alt { Id = ChainBase, Type = Tables.Chemical, Time = 240, Row = 1, Col = 1, Name = "Electrolytic Copper Refining", In = new[] { copper, Tables.Acid }, InN = new[] { 4, 1 }, Out = new[] { Slime, 1104 }, OutN = new[] { 2, 4 } },
                 new Alt { Id = 9602,        Type = Tables.Chemical, Time = 180, Row = 1, Col = 2, Name = "Anode Slime Leaching",     In = new[] { Slime, Tables.Acid }, InN = new[] { 2, 1 }, Out = new[] { GoldDust, SilverDust }, OutN = new[] { 1, 2 } },
-                new Alt { Id = 9603,        Type = Tables.Smelt, Time = 90,  Row = 1, Col = 3, Name = "Gold Smelting",             In = new[] { GoldDust },    InN = new[] { 1 },    Out = new[] { GoldIngot },       OutN = new[] { 1 } },
-                new Alt { Id = 9604,        Type = Tables.Smelt, Time = 90,  Row = 1, Col = 4, Name = "Silver Smelting",           In = new[] { SilverDust },  InN = new[] { 1 },    Out = new[] { SilverIngot },     OutN = new[] { 1 } },
+                new Alt { Id = 9603,        Type = Tables.Smelt,    Time = 90,  Row = 1, Col = 3, Name = "Gold Smelting",             In = new[] { GoldDust },    InN = new[] { 1 },    Out = new[] { GoldIngot },       OutN = new[] { 1 } },
+                new Alt { Id = 9604,        Type = Tables.Smelt,    Time = 90,  Row = 1, Col = 4, Name = "Silver Smelting",           In = new[] { SilverDust },  InN = new[] { 1 },    Out = new[] { SilverIngot },     OutN = new[] { 1 } },
                 new Alt { Id = 9605,        Type = Tables.Chemical, Time = 180, Row = 1, Col = 5, Tech = 3, Name = "Nitric Acid Parting",      Badge = "badge-fluid", In = new[] { Slime, Nitric }, InN = new[] { 2, 1 }, Out = new[] { GoldDust, SilverDust }, OutN = new[] { 2, 3 } },
                 new Alt { Id = 9606,        Type = Tables.Chemical, Time = 180, Row = 1, Col = 6, Tech = 3, Name = "Wohlwill Gold Refining",   Badge = "badge-fluid", In = new[] { GoldDust, HCl }, InN = new[] { 2, 1 },   Out = new[] { GoldIngot },     OutN = new[] { 3 } },
             };
